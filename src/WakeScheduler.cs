@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Globalization;
 using System.Security.Principal;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.Extensions.Logging;
 
 namespace SignageWatchdog;
@@ -53,7 +54,7 @@ internal static class WakeScheduler
         foreach (var task in desired.Tasks)
         {
             var fullTaskName = prefix + task.Name;
-            if (!existingSet.Contains(fullTaskName))
+            if (!existingSet.Contains(fullTaskName) || !WakesAt(fullTaskName, task.Time, logger))
             {
                 CreateTask(fullTaskName, task.Time, logger);
             }
@@ -105,6 +106,22 @@ internal static class WakeScheduler
         }
 
         return names;
+    }
+
+    /// <summary>
+    /// Whether the registered task already wakes at <paramref name="time"/> ("HH:mm", read as
+    /// <see cref="BuildTaskXml"/> reads it) -- a task whose time changed is re-created, and <c>/create ... /f</c>
+    /// replaces it.
+    /// </summary>
+    private static bool WakesAt(string taskName, string time, ILogger logger)
+    {
+        var (exitCode, stdout, _) = RunCommand("schtasks", ["/query", "/tn", taskName, "/xml"], logger);
+        var registered = Regex.Match(stdout, @"<StartBoundary>[^<]*T(\d\d:\d\d)").Groups[1].Value;
+        var parts = time.Split(':');
+        return exitCode == 0 && parts.Length > 1
+            && int.TryParse(parts[0], CultureInfo.InvariantCulture, out var hour)
+            && int.TryParse(parts[1], CultureInfo.InvariantCulture, out var minute)
+            && registered == $"{hour:00}:{minute:00}";
     }
 
     private static void RemoveTask(string taskName, ILogger logger)

@@ -44,6 +44,23 @@ public class WakeSchedulerTests : IDisposable
         }
     }
 
+    [Fact]
+    public void Reconcile_ReCreatesATaskWhoseTimeChanged_AndLeavesTheOthers()
+    {
+        File.WriteAllText(WatchdogPaths.WakeScheduleFilePath,
+            """{ "taskNamePrefix": "Wake-", "tasks": [ { "name": "Morning", "time": "07:05" }, { "name": "Evening", "time": "18:30" } ] }""");
+        WakeScheduler.Reconcile(NullLogger.Instance);
+        var evening = Path.Combine(_tasksDir, "Wake-Evening");
+        File.SetLastWriteTimeUtc(evening, DateTime.UnixEpoch);
+
+        File.WriteAllText(WatchdogPaths.WakeScheduleFilePath,
+            """{ "taskNamePrefix": "Wake-", "tasks": [ { "name": "Morning", "time": "8:15" }, { "name": "Evening", "time": "18:30" } ] }""");
+        WakeScheduler.Reconcile(NullLogger.Instance);
+
+        Assert.Contains("T08:15:00</StartBoundary>", File.ReadAllText(Path.Combine(_tasksDir, "Wake-Morning")));
+        Assert.Equal(DateTime.UnixEpoch, File.GetLastWriteTimeUtc(evening));
+    }
+
     [Theory]
     [InlineData("""{ "taskNamePrefix": "", "tasks": [ { "name": "Morning", "time": "07:00" } ] }""")]
     [InlineData("not json")]
