@@ -98,7 +98,8 @@ internal static class KioskLockdown
 
         try
         {
-            string? sid = new WindowsIdentity(userToken).User?.Value;
+            using var identity = new WindowsIdentity(userToken);
+            string? sid = identity.User?.Value;
             if (string.IsNullOrEmpty(sid))
             {
                 logger.LogWarning("KioskLockdown: could not resolve SID for the active console session's user token");
